@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 static class Launcher {
     static readonly Uri Feed = new Uri(BuildSettings.Feed);
-    static readonly string InstallRoot = Path.Combine(BuildSettings.LocalTest ? AppDomain.CurrentDomain.BaseDirectory : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CrumblePandora", "versions");
+    static readonly string InstallRoot = Path.Combine(BuildSettings.LocalTest ? AppDomain.CurrentDomain.BaseDirectory : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), BuildSettings.InstallFolder, "versions");
     const string Executable = "CrumblePandoraApp.exe";
     const long PartBytes = 16L << 20;
     const long MaxPackage = 1L << 30;
