@@ -13,6 +13,7 @@ using System.Threading;
 sealed class UpdateServer : IDisposable {
     const int PartBytes = 16 << 20;
     static readonly Uri Feed = new Uri(BuildSettings.Feed);
+    static readonly Regex Part = new Regex(@"\A" + Regex.Escape(new Uri(Feed, ".").AbsolutePath) + @"[^/]+\.zip\.([0-9]{3})\z");
     readonly HttpListener listener = new HttpListener();
     internal byte[] Package;
     internal string Info, ContentType = "application/json";
@@ -36,7 +37,7 @@ sealed class UpdateServer : IDisposable {
             try { context = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
             using (var response = context.Response) {
                 var path = context.Request.Url.AbsolutePath;
-                var part = Regex.Match(path, @"\A" + Regex.Escape(new Uri(Feed, ".").AbsolutePath) + @"[^/]+\.zip\.([0-9]{3})\z");
+                var part = Part.Match(path);
                 var offset = part.Success ? int.Parse(part.Groups[1].Value) * (long)PartBytes : -1;
                 if (path == Feed.AbsolutePath) {
                     var body = Encoding.UTF8.GetBytes(Info);
